@@ -1,55 +1,26 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using HostStandIn;
-using LoyaltyService;
+using Resto.Front.Api.ProBonusPlugin.Helpers;
 using Resto.Front.Api.ProBonusPlugin.Properties;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+using Plugin = Resto.Front.Api.ProBonusPlugin.ProBonusPlugin;
 
 namespace ProBonusPlugin.Tests
 {
-    public class PluginTests : IDisposable
+    public class PluginTests : LoyaltyTestBase
     {
-        private readonly LoyaltyServer server;
-        private readonly string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-
-        public PluginTests()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new LoyaltyServer(port, "cashier", "secret", null,
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.json"), TimeSpan.FromMinutes(15));
-            server.Start();
-            Settings.Default["server"] = $"http://127.0.0.1:{port}";
-            Settings.Default["login"] = "cashier";
-            Settings.Default["password"] = "secret";
-            Settings.Default["ProBonusLocationCode"] = "1";
-        }
-
-        public void Dispose() => server.Dispose();
-
-        private (Host host, string output) Run(string script)
-        {
-            var output = new StringWriter();
-            var host = new Host(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configs"), data, new StringReader(script), output);
-            host.Start();
-            host.Run();
-            host.Dispose();
-            return (host, output.ToString());
-        }
-
         [Fact]
         public void StartRegistersAndDisposeReleases()
         {
-            var (host, _) = Run("exit\n");
+            var host = StartHost("exit\n", new StringWriter());
+            Assert.Contains("ProBonus", host.Buttons.Keys);
+            Assert.Equal(Host.LoyaltyPaymentName, host.Processors.Single().PaymentSystemKey);
+            host.Dispose();
             Assert.Empty(host.Buttons);
             Assert.Empty(host.Processors);
+            Assert.Null(Plugin.Storage);
         }
 
         [Fact]
@@ -64,6 +35,15 @@ namespace ProBonusPlugin.Tests
         }
 
         [Fact]
+        public void PaymentScreenAddsBonusCappedByPercentOnlyWhenRedeemIsChosen()
+        {
+            var (host, _) = Run("order tea 1\nbutton\n+79001112233\n1\npayscreen\norder tea 1\nbutton\n+79001112233\n2\npayscreen\nexit\n");
+            // 30% of 150 is 45, below the balance of 300.
+            Assert.Equal(45m, host.Orders[0].Payments.Single().Sum);
+            Assert.Empty(host.Orders[1].Payments);
+        }
+
+        [Fact]
         public void UnknownGuestIsRegisteredWithWelcomeBonus()
         {
             var (host, output) = Run("order tea 1\nbutton\n+79990000000\n1\nИван\nПетров\n2\nexit\n");
@@ -72,19 +52,99 @@ namespace ProBonusPlugin.Tests
         }
 
         [Fact]
-        public void ClosingLinkedOrderAccruesOnceAndStorageSurvivesRestart()
+        public void TakenPhoneOnRegistrationRetriesTheLookup()
         {
-            var (host, output) = Run("order steak 1\nbutton\n+79001112233\n2\nclose\nclose\nexit\n");
-            Assert.Equal(1, host.Messages.Count(m => m.Contains("Начислено 120")));
-            Assert.Contains("\"transactionCompleted\": true", File.ReadAllText(Path.Combine(data, "data.json")));
+            var output = new StringWriter();
+            var host = StartHost("order tea 1\nexit\nАнна\nИванова\n1\n", output);
+            host.Run();
+            Plugin.RegisterGuest("+79001112233", host.Current, host, host);
+            Assert.Contains("Гость с таким телефоном уже зарегистрирован", output.ToString());
+            Assert.Equal(1, Plugin.Storage.GetData(host.Current.Id).account.id);
+            Assert.Contains(host.Messages, m => m.Contains("Анна Иванова. Баланс: 300"));
+            host.Dispose();
         }
 
         [Fact]
-        public void BlockedGuestIsRefused()
+        public void ClosingLinkedOrderAccruesOnceAndStorageSurvivesRestart()
         {
-            var (host, output) = Run("order tea 1\nbutton\n+79004445566\nexit\n");
+            var (host, _) = Run("order steak 1\nbutton\n+79001112233\n2\nclose\nclose\nexit\n");
+            Assert.Equal(1, host.Messages.Count(m => m.Contains("Начислено 120")));
+
+            var restarted = StartHost("exit\n", new StringWriter());
+            var stored = Plugin.Storage.GetData(host.Current.Id);
+            restarted.Dispose();
+            Assert.Equal(1, stored.account.id);
+            Assert.True(stored.transactionCompleted);
+        }
+
+        [Fact]
+        public void AccrualForAnAccountTheServiceDoesNotKnowIsMarkedFailed()
+        {
+            var host = StartHost("order steak 1\nbutton\n+79001112233\n2\nexit\nclose\nexit\n", new StringWriter());
+            host.Run();
+            using (var empty = StartServer(TimeSpan.FromMinutes(15), false, out var port))
+            {
+                Settings.Default["server"] = $"http://127.0.0.1:{port}";
+                host.Run();
+            }
+
+            var stored = Plugin.Storage.GetData(host.Current.Id);
+            host.Dispose();
+            Assert.True(stored.accrualFailed);
+            Assert.False(stored.transactionCompleted);
+            Assert.DoesNotContain(host.Messages, m => m.Contains("Начислено"));
+        }
+
+        [Fact]
+        public void BlockedDraftUnknownAndEmptyPhonesLinkNothing()
+        {
+            var (host, output) = Run("order tea 1\nbutton\n+79004445566\nbutton\n+79007778899\nbutton\n+79995550000\n2\nbutton\n+\naddpay\n\nexit\n");
             Assert.Contains("[error] Счет гостя заблокирован. Подозрительные операции", output);
-            Assert.False(File.Exists(Path.Combine(data, "data.json")) && File.ReadAllText(Path.Combine(data, "data.json")).Contains("orderId"));
+            Assert.Contains("Мария Сидорова. Счет в статусе черновика.", output);
+            Assert.Contains("Гость не найден. Зарегистрировать?", output);
+            Assert.Contains("[error] value_error: номер телефона пустой", output);
+            Assert.Contains("PaymentActionCancelledException", output);
+            Assert.DoesNotContain(host.Current.Id.ToString(), File.ReadAllText(Path.Combine(data, "data.json")));
+        }
+
+        [Fact]
+        public void EmptyLocationCodeIsRefusedBeforeTheLookup()
+        {
+            Settings.Default["ProBonusLocationCode"] = "";
+            var (_, output) = Run("order tea 1\nbutton\n+79001112233\nexit\n");
+            Assert.Contains("[error] ProBonusLocationCode не задан или не является числом", output);
+            Assert.DoesNotContain("find_by_phone", Log());
+        }
+
+        [Fact]
+        public void BonusPaymentTrimsOtherPaymentsToTheOrderSum()
+        {
+            var (host, _) = Run("order tea 1\ncash 30\ncash 150\nbutton\n+79001112233\n2\naddpay\nexit\n");
+            // The bonus of 45 overpays 180 of cash by 75: the 30 is deleted, the 150 becomes 105.
+            var payments = host.Current.Payments;
+            Assert.Equal(2, payments.Count);
+            Assert.Equal(105m, payments.Single(p => p.Type.Name != Host.LoyaltyPaymentName).Sum);
+            Assert.Equal(45m, payments.Single(p => p.Type.Name == Host.LoyaltyPaymentName).Sum);
+        }
+
+        [Fact]
+        public void CodeMapperKeepsTheLastCodeOfAProductAndSkipsBadEntries()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(file, "{\"mappings\":["
+                + "{\"iikoGuid\":\"0b7a1c1e-0000-4000-8000-000000000001\",\"proBonusCode\":\"101\"},"
+                + "{\"iikoGuid\":\"0b7a1c1e-0000-4000-8000-000000000001\",\"proBonusCode\":\"111\"},"
+                + "{\"iikoGuid\":\"0b7a1c1e-0000-4000-8000-000000000002\",\"proBonusCode\":\" \"},"
+                + "{\"iikoGuid\":\"not a guid\",\"proBonusCode\":\"999\"},"
+                + "{\"iikoGuid\":\"0b7a1c1e-0000-4000-8000-000000000003\",\"proBonusCode\":\"301\"}]}");
+            Settings.Default["CodeMapperFilePath"] = file;
+            var mapper = new CodeMapper();
+            Assert.Equal("111", mapper.Convert(Host.Menu["soup"].Id));
+            Assert.Null(mapper.Convert(Host.Menu["steak"].Id));
+            Assert.Equal("301", mapper.Convert(Host.Menu["tea"].Id));
+
+            Settings.Default["CodeMapperFilePath"] = file + ".missing";
+            Assert.Null(new CodeMapper().Convert(Host.Menu["tea"].Id));
         }
     }
 }
