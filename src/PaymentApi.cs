@@ -202,7 +202,7 @@ namespace Resto.Front.Api.ProBonusPlugin
             {
                 return null;
             }
-            return Deserialize<Account>(response);
+            return Deserialize<Account>(response, ref error, ref errorCode);
         }
 
         public static Account Insert(InsertAccountRequest request, out string error, out int errorCode)
@@ -227,7 +227,7 @@ namespace Resto.Front.Api.ProBonusPlugin
             {
                 return null;
             }
-            return Deserialize<Account>(response);
+            return Deserialize<Account>(response, ref error, ref errorCode);
         }
 
         public static bool RegisterCheck(RegisterCheckRequest request, out string error, out int errorCode)
@@ -329,7 +329,7 @@ namespace Resto.Front.Api.ProBonusPlugin
 
             // A successful but blank or "null" body gives a null token, which StoreToken ignores,
             // so the previous tokens stay in place.
-            var token = Deserialize<TokenResponse>(response);
+            var token = Deserialize<TokenResponse>(response, ref error, ref errorCode);
             StoreToken(token);
             return token;
         }
@@ -349,7 +349,7 @@ namespace Resto.Front.Api.ProBonusPlugin
                 return null;
             }
 
-            var token = Deserialize<TokenResponse>(response);
+            var token = Deserialize<TokenResponse>(response, ref error, ref errorCode);
             StoreToken(token);
             return token;
         }
@@ -445,7 +445,7 @@ namespace Resto.Front.Api.ProBonusPlugin
                 return default(T);
             }
 
-            return Deserialize<T>(response);
+            return Deserialize<T>(response, ref error, ref errorCode);
         }
 
         private static string Post(string path, object body, out string error, out int errorCode)
@@ -815,7 +815,7 @@ namespace Resto.Front.Api.ProBonusPlugin
             }
         }
 
-        private static T Deserialize<T>(string response)
+        private static T Deserialize<T>(string response, ref string error, ref int errorCode)
         {
             // A blank body or the JSON literal null gives default(T) without calling the
             // serializer, e.g. null for Account or 0 for a number.
@@ -824,7 +824,17 @@ namespace Resto.Front.Api.ProBonusPlugin
                 return default(T);
             }
 
-            return JsonConvert.DeserializeObject<T>(response);
+            // A body that is not valid JSON is reported like a local failure in Request.
+            try
+            {
+                return JsonConvert.DeserializeObject<T>(response);
+            }
+            catch (JsonException ex)
+            {
+                error = ex.Message;
+                errorCode = (int)HttpStatusCode.InternalServerError;
+                return default(T);
+            }
         }
 
         private static string Combine(string server, string path)

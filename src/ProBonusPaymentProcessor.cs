@@ -147,9 +147,9 @@ namespace Resto.Front.Api.ProBonusPlugin
                 var checkItems = BuildCheckItems(order);
                 var maxPaySum = data.maxPaySum.Value;
 
-                // Prices are in hundredths and quantities are whole, so dividing by 100 gives
-                // currency units: two lines of 15050 x 2 give 60200, or 602.00. Products without a
-                // code are not in checkItems, so they add nothing to this base.
+                // Prices are in hundredths, so dividing by 100 gives currency units: two lines of
+                // 15050 x 2 give 60200, or 602.00. Products without a code are not in checkItems,
+                // so they add nothing to this base.
                 var checkSum = checkItems.Sum(x => x.price * x.qty) / 100m;
                 _logger.InfoOrder($"Check sum {checkSum}", order, nameof(OnPaymentAdded));
 
@@ -205,9 +205,10 @@ namespace Resto.Front.Api.ProBonusPlugin
             }
             catch (Exception e)
             {
-                // Errors are only logged, not rethrown, so the item keeps whatever sum it had when
-                // the error came.
+                // Errors are logged and handed to the host as a failed action, so the item is not
+                // kept with the sum it had when the error came.
                 _logger.ErrorOrder("Error on ProBonus payment added", order, e, nameof(OnPaymentAdded));
+                throw e as PaymentActionFailedException ?? new PaymentActionFailedException(e.Message, false);
             }
         }
 
@@ -353,10 +354,10 @@ namespace Resto.Front.Api.ProBonusPlugin
             {
                 // A line with ResultSum 301.00 and amount 2 gives a unit price of 150.50.
                 AddMapped(items, mapper, item.Product.Id, item.Product.Name, item.Amount,
-                    item.ResultSum / item.Amount);
+                    item.ResultSum);
                 foreach (var modifier in item.AssignedModifiers.Where(x => !x.Deleted && x.Product != null))
                     AddMapped(items, mapper, modifier.Product.Id, modifier.Product.Name, modifier.Amount,
-                        modifier.ResultSum / modifier.Amount);
+                        modifier.ResultSum);
             }
 
             foreach (var item in order.Items.OfType<Data.Orders.IOrderCompoundItem>().Where(x =>
@@ -367,7 +368,7 @@ namespace Resto.Front.Api.ProBonusPlugin
                 AddComponent(items, mapper, item.SecondaryComponent, item.Amount);
                 foreach (var modifier in item.CommonModifiers.Where(x => !x.Deleted && x.Product != null))
                     AddMapped(items, mapper, modifier.Product.Id, modifier.Product.Name, modifier.Amount,
-                        modifier.ResultSum / modifier.Amount);
+                        modifier.ResultSum);
             }
 
             return items;
@@ -381,14 +382,14 @@ namespace Resto.Front.Api.ProBonusPlugin
                 return;
 
             AddMapped(items, mapper, component.Product.Id, component.Product.Name, amount,
-                component.ResultSum / amount);
+                component.ResultSum);
             foreach (var modifier in component.Modifiers.Where(x => !x.Deleted && x.Product != null))
                 AddMapped(items, mapper, modifier.Product.Id, modifier.Product.Name, modifier.Amount,
-                    modifier.ResultSum / modifier.Amount);
+                    modifier.ResultSum);
         }
 
         private static void AddMapped(List<CheckItem> items, Helpers.CodeMapper mapper, Guid productId, string name,
-            decimal amount, decimal price)
+            decimal amount, decimal sum)
         {
             // A product without a code is dropped with a log entry, so it is left out of check
             // sums, dish codes and registered check data.
@@ -399,12 +400,12 @@ namespace Resto.Front.Api.ProBonusPlugin
                 return;
             }
 
-            // Quantity is rounded to whole units: 0.4 becomes 0 and is dropped, 1.5 becomes 2. The
-            // price is not changed to match, so 0.6 kg at 500.00 (ResultSum 300) is sent as qty 1,
-            // price 50000.
-            var qty = (int) decimal.Round(amount, 0, MidpointRounding.AwayFromZero);
+            // Quantity is sent as it is, so 0.6 kg at 500.00 (ResultSum 300) is qty 0.6, price
+            // 50000. A line with no amount is dropped before the unit price is worked out.
+            var qty = amount;
             if (qty <= 0)
                 return;
+            var price = sum / amount;
 
             // The price is in hundredths, rounded away from zero: 150.505 becomes 15051.
             items.Add(new CheckItem

@@ -431,6 +431,11 @@ namespace Resto.Front.Api.ProBonusPlugin
                     ctx.vm.ShowErrorPopup("В заказе нет блюд, участвующих в бонусной программе");
                 }
             }
+            else
+            {
+                // Switching redeem off removes a bonus payment added while it was on.
+                SetType(PaymentType, ctx.order.Id, 0, 0, 0, ctx.os);
+            }
         }
 
         /// <summary>

@@ -147,7 +147,18 @@ namespace HostStandIn
                         Changed(order);
                     }
 
-                    processor.OnPaymentAdded(order, item, null, this, null, this, null);
+                    try
+                    {
+                        processor.OnPaymentAdded(order, item, null, this, null, this, null);
+                    }
+                    catch (PaymentActionFailedException)
+                    {
+                        // A payment the plug-in refuses is not kept.
+                        order.PaymentList.Remove(item);
+                        Changed(order);
+                        throw;
+                    }
+
                     Show(order);
                     break;
                 case "cash":

@@ -35,12 +35,18 @@ namespace ProBonusPlugin.Tests
 
         public virtual void Dispose() => server.Dispose();
 
-        protected static LoyaltyServer StartServer(TimeSpan tokenLifetime, bool seeded, out int port)
+        protected static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        protected static LoyaltyServer StartServer(TimeSpan tokenLifetime, bool seeded, out int port)
+        {
+            port = FreePort();
             var started = new LoyaltyServer(port, "cashier", "secret", null,
                 seeded ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.json") : null, tokenLifetime);
             started.Start();

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using Resto.Front.Api.ProBonusPlugin;
 using Resto.Front.Api.ProBonusPlugin.Models;
 using Resto.Front.Api.ProBonusPlugin.Properties;
@@ -86,6 +89,32 @@ namespace ProBonusPlugin.Tests
 
             PaymentApi.Insert(new InsertAccountRequest(), out error, out code);
             Assert.Equal((422, "value_error.missing: phones: at least one number is required"), (code, error));
+
+            // A 200 answer whose body is not JSON is a failure with an error, not an exception.
+            using (var listener = new HttpListener())
+            {
+                var port = FreePort();
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                listener.Start();
+                Task.Run(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        var context = listener.GetContext();
+                        var body = Encoding.UTF8.GetBytes("<html>ok</html>");
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                });
+                Settings.Default["server"] = $"http://127.0.0.1:{port}";
+                Assert.Null(PaymentApi.Login(out error, out code));
+                Assert.Equal(500, code);
+                Settings.Default["api_key"] = "key";
+                Assert.Null(PaymentApi.GetInfo(out error, out code));
+                Assert.NotNull(error);
+                Assert.Null(PaymentApi.Insert(new InsertAccountRequest(), out error, out code));
+                Assert.Equal(500, code);
+            }
         }
 
         [Fact]

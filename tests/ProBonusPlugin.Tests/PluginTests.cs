@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using HostStandIn;
+using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.ProBonusPlugin.Helpers;
 using Resto.Front.Api.ProBonusPlugin.Properties;
 using Xunit;
@@ -41,6 +42,26 @@ namespace ProBonusPlugin.Tests
             // 30% of 150 is 45, below the balance of 300.
             Assert.Equal(45m, host.Orders[0].Payments.Single().Sum);
             Assert.Empty(host.Orders[1].Payments);
+        }
+
+        [Fact]
+        public void WeighedAndEmptyLinesCountBySumAndAmount()
+        {
+            var (host, output) = Run("order soup 0.6 tea 0\nbutton\n+79001112233\n1\npayscreen\nexit\n");
+            // 0.6 of 350 is 210 and the empty tea line adds nothing: 30% of 210 is 63.
+            Assert.Equal(63m, host.Current.Payments.Single().Sum);
+            Assert.Contains("Доступно к списанию: 63.00", output);
+        }
+
+        [Fact]
+        public void BonusPaymentWithNoWorkedOutSumIsRefused()
+        {
+            var host = StartHost("order tea 1\nbutton\n+79001112233\n2\nexit\n", new StringWriter());
+            host.Run();
+            var type = host.PaymentTypes.Single(t => t.Name == Host.LoyaltyPaymentName);
+            Assert.Throws<PaymentActionFailedException>(() => host.Processors.Single()
+                .OnPaymentAdded(host.Current, new PaymentItem(type, 10), null, host, null, host, null));
+            host.Dispose();
         }
 
         [Fact]
