@@ -490,7 +490,7 @@ namespace Resto.Front.Api.ProBonusPlugin
 
             // True only when Auto mode is used without an API key, that is when the bearer-token
             // path is active and a 401 can be cured by re-authenticating.
-            var hasApiKey = authMode == AuthMode.Auto && string.IsNullOrWhiteSpace(Settings.Default.api_key);
+            var usesBearerToken = authMode == AuthMode.Auto && string.IsNullOrWhiteSpace(Settings.Default.api_key);
             // Guard: re-auth on 401 only once to avoid infinite loop.
             var reauthDone = false;
 
@@ -508,7 +508,7 @@ namespace Resto.Front.Api.ProBonusPlugin
                         wc.Encoding = Encoding.UTF8;
                         ApplyAuth(wc, authMode);
 
-                        var url = Combine(Resto.Front.Api.ProBonusPlugin.Properties.Settings.Default.server, path);
+                        var url = Combine(Settings.Default.server, path);
                         _logger.Info($"{method.ToUpperInvariant()} to URL: {url}", nameof(Request));
                         string response;
 
@@ -540,7 +540,7 @@ namespace Resto.Front.Api.ProBonusPlugin
                     // status, or 500 when there was none.
                     ReadWebException(webex, out error, out errorCode);
 
-                    if (hasApiKey && errorCode == 401 && !reauthDone)
+                    if (usesBearerToken && errorCode == 401 && !reauthDone)
                     {
                         reauthDone = true;
                         // Undoing the increment makes the repeat after a successful re-auth free,
@@ -789,7 +789,7 @@ namespace Resto.Front.Api.ProBonusPlugin
                         // or array is hidden whole; only "<empty>" or "<set>" shows whether it had
                         // content.
                         var s = prop.Value.Type == JTokenType.Null ? null : prop.Value.ToString();
-                        prop.Value = string.IsNullOrEmpty(s) ? (JToken)"<empty>" : (JToken)"<set>";
+                        prop.Value = string.IsNullOrEmpty(s) ? "<empty>" : "<set>";
                     }
                     else
                     {

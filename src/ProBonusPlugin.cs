@@ -193,7 +193,7 @@ namespace Resto.Front.Api.ProBonusPlugin
                     var items = ProBonusPaymentProcessor.BuildCheckItems(order);
                     // Joins the dish codes of the eligible items into one comma-separated argument
                     // for the service, or sends null when no item qualifies.
-                    var serv = items.Count == 0
+                    var dishCodes = items.Count == 0
                         ? null
                         : string.Join(",", items.Select(x => x.dish_code));
                     // Item prices are in hundredths of the currency unit. For example, a price×qty
@@ -203,15 +203,15 @@ namespace Resto.Front.Api.ProBonusPlugin
                     // The sum is truncated to whole units for the request. The error outputs are
                     // not read here, so a failed call surfaces only through the exception handler
                     // below.
-                    var balance = PaymentApi.GetAvailableBonuses(data.account.id, (int)sum, serv, out string error, out int ecode_bb);
+                    var balance = PaymentApi.GetAvailableBonuses(data.account.id, (int)sum, dishCodes, out string error, out int errorCode);
                     // The payable share is capped twice. With a sum of 2500, BonusMaxPercent 30
                     // and a service limit of 500, min(750, 500) gives 500, which is both the
                     // preset amount and the upper bound.
-                    var maxByPercent = Math.Min(sum * Settings.Default.BonusMaxPercent / 100m, balance.maxPaySum);
+                    var bonusSum = Math.Min(sum * Settings.Default.BonusMaxPercent / 100m, balance.maxPaySum);
                     SetType(PaymentType, ctx.order.Id,
-                        Math.Min(sum * Settings.Default.BonusMaxPercent / 100m, balance.maxPaySum),
+                        bonusSum,
                         0,
-                        maxByPercent,
+                        bonusSum,
                         ctx.os);
                 }
             }
@@ -322,7 +322,7 @@ namespace Resto.Front.Api.ProBonusPlugin
         /// </summary>
         public static void AuthorizeGuest(string phone, IOrder order, IOperationService os, IViewManager vm)
         {
-            var account = PaymentApi.FindByPhone(phone, out string error, out int ecode_bb);
+            var account = PaymentApi.FindByPhone(phone, out string error, out int errorCode);
             if (!string.IsNullOrEmpty(error))
             {
                 _logger.ErrorOrder($"Error on find ProBonus account: {error}", order, nameof(AuthorizeGuest));
@@ -492,7 +492,7 @@ namespace Resto.Front.Api.ProBonusPlugin
                 draft = false,
                 fName = string.IsNullOrWhiteSpace(fName) ? null : fName.Trim(),
                 lName = string.IsNullOrWhiteSpace(lName) ? null : lName.Trim()
-            }, out string error, out int ecode_bb);
+            }, out string error, out int errorCode);
             // A uniqueness error means the phone already exists, so the user may rerun the lookup
             // instead of seeing a generic failure.
             if (IsUniqueException(error))
@@ -543,7 +543,7 @@ namespace Resto.Front.Api.ProBonusPlugin
         private static bool TryGetBalance(int accountId, IViewManager vm, out decimal balance)
         {
             balance = 0;
-            var records = PaymentApi.GetBalanceExtended(accountId, out string error, out int ecode_bb);
+            var records = PaymentApi.GetBalanceExtended(accountId, out string error, out int errorCode);
             if (!string.IsNullOrEmpty(error) || records == null)
             {
                 _logger.Error(
@@ -700,7 +700,7 @@ namespace Resto.Front.Api.ProBonusPlugin
                     bonusAccruedSum = (int)cash,
                     moneySpentSum = (int)(order.ResultSum * 100m),
                     checkData = PaymentApi.BuildCheckData(items)
-                }, out string error, out int ecode_bb))
+                }, out string error, out int errorCode))
                 {
                     _logger.ErrorOrder(
                         $"Error on register ProBonus check: {error ?? "register_check failed"}",
