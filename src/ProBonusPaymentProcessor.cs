@@ -402,8 +402,7 @@ namespace Resto.Front.Api.ProBonusPlugin
 
             // Quantity is sent as it is, so 0.6 kg at 500.00 (ResultSum 300) is qty 0.6, price
             // 50000. A line with no amount is dropped before the unit price is worked out.
-            var qty = amount;
-            if (qty <= 0)
+            if (amount <= 0)
                 return;
             var price = sum / amount;
 
@@ -412,7 +411,7 @@ namespace Resto.Front.Api.ProBonusPlugin
             {
                 dish_code = code,
                 name = name,
-                qty = qty,
+                qty = amount,
                 price = (int) decimal.Round(price * 100, 0, MidpointRounding.AwayFromZero)
             });
         }
